@@ -1,0 +1,72 @@
+using System;
+using AssemblyUpdater.Core;
+using APIUpdater.Framework.Configuration;
+using APIUpdater.Framework.Log;
+using Mono.Cecil;
+using Unity.Cecil.Visitor;
+using Context= Unity.Cecil.Visitor.Context;
+
+namespace AssemblyUpdater.Steps
+{
+    /// <summary>
+    /// Shared base for update steps: Apply stores the context, then walks the whole assembly with
+    /// this visitor.
+    /// </summary>
+    public class AssemblyUpdaterStepBase : Visitor, IAssemblyUpdaterStep
+    {
+        protected AssemblyUpdaterContext updateContext;
+
+        public virtual void Apply(AssemblyUpdaterContext context)
+        {
+            // Must be set before visiting, because the Visit overrides read updateContext.
+            updateContext = context;
+            updateContext.Assembly.Accept(this);
+        }
+
+        protected override void Visit(AssemblyDefinition assemblyDefinition, Context context)
+        {
+            base.Visit(assemblyDefinition, context);
+            
+            // Assembly-level custom attributes are visited here too, after the rest of the
+            // assembly.
+            foreach (var attr in assemblyDefinition.CustomAttributes) {
+               Visit(attr, context.Attribute(assemblyDefinition));
+            }
+        }
+        
+        protected void ReportUpdateApplied(bool requiresAnotherPass)
+        {
+            updateContext.RequireUpdate = true;
+            // Overwritten rather than combined, so the last update applied decides whether another
+            // pass runs.
+            updateContext.RequiresAnotherPass = requiresAnotherPass;
+        }
+
+        /// <summary>
+        /// Returns the main module of the target's defining assembly. It falls back to sourceScope
+        /// when there is none, when it is a wildcard, or when it cannot be resolved.
+        /// </summary>
+        protected IMetadataScope ResolveResolvingScope(TypeReferenceSpec target, IMetadataScope sourceScope)
+        {
+            // Check if we need to extend the scope with the assembly of the target. If the reference spec contains a defining assembly then yes...
+            // Unless the defining assembly is a wildcard.
+            if (!target.HasDefiningAssembly || target.IsWildcard(TypeReferenceSpec.TypeSubcomponent.DefiningAssemblyName))
+                return sourceScope;
+            
+            var scopeProvider = updateContext.Assembly.MainModule.AssemblyResolver;
+            var targetAssembly = scopeProvider.Resolve(AssemblyNameReference.Parse(target.DefiningAssembly));
+            if (targetAssembly == null)
+            {
+                updateContext.Listener.Log(LogLevel.Warning, "Could not resolve assembly '{0}' referenced in configuration: {1}", target.DefiningAssembly, target);
+                // Resolution failure cancels the whole update, but callers still get a usable
+                // scope.
+                updateContext.Cancel = true;
+                return sourceScope;
+            }
+
+            return targetAssembly.MainModule;
+        }
+
+        protected TypeSystem TypeSystem => updateContext.Assembly.MainModule.TypeSystem;
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+
+namespace AssemblyUpdater.Steps
+{
+	/// <summary>
+	/// Steps queue edits during the visit and apply them afterwards, in the order they were queued.
+	/// </summary>
+	public class PostProcessAssemblyUpdaterStepBase : AssemblyUpdaterStepBase, IPostProcessAssemblyUpdaterStep
+	{
+		IList<Action> postProcessors = new List<Action>();
+		public void PostProcess()
+		{
+			// Actions are not cleared after running, so calling this again replays them.
+			foreach (var action in PostProcessors)
+				action.Invoke();
+		}
+
+		protected IList<Action> PostProcessors => postProcessors;
+	}
+}
