@@ -11,7 +11,10 @@ using AssemblyUpdater.Extensions;
 using CommandLine;
 using Mono.Cecil;
 using Mono.Cecil.Rocks;
+using AssemblyDefinition = Mono.Cecil.AssemblyDefinition;
 using CustomAttribute = Mono.Cecil.CustomAttribute;
+using MetadataKind = System.Reflection.Metadata.MetadataKind;
+using TypeReference = Mono.Cecil.TypeReference;
 
 namespace AssemblyUpdater.Application
 {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using AssemblyUpdater.Core;
 using APIUpdater.Framework.Configuration;
 using APIUpdater.Framework.Log;
@@ -34,7 +35,7 @@ namespace AssemblyUpdater.Steps
             }
         }
         
-        protected void ReportUpdateApplied(bool requiresAnotherPass)
+        protected void ReportUpdateApplied(bool requiresAnotherPass = false)
         {
             updateContext.RequireUpdate = true;
             // Overwritten rather than combined, so the last update applied decides whether another
@@ -65,6 +66,29 @@ namespace AssemblyUpdater.Steps
             }
 
             return targetAssembly.MainModule;
+        }
+
+        /// <summary>
+        /// The target generic method, looked up on its declaring type in the assembly that the
+        /// original reference points to, instantiated with the type argument; null (after a
+        /// warning) when the method is not found.
+        /// </summary>
+        protected MethodReference GenericMethodInstanceFor(MemberReferenceSpec target, MethodReference originalReference, TypeReference typeArgument)
+        {
+            var module = updateContext.Assembly.MainModule;
+            var declaringType = target.DeclaringType.AsTypeReference(module, originalReference.DeclaringType.Scope).Resolve();
+            var method = declaringType?.Methods.FirstOrDefault(m => m.Name == target.MemberName
+                && m.GenericParameters.Count == target.GenericArguments.Count
+                && m.Parameters.Count == (target.ParameterTypes?.Count ?? 0));
+            if (method == null)
+            {
+                updateContext.Listener.Log(LogLevel.Warning, "Could not resolve method '{0}' referenced in configuration.", target);
+                return null;
+            }
+
+            var instance = new GenericInstanceMethod(module.ImportReference(method));
+            instance.GenericArguments.Add(module.ImportReference(typeArgument));
+            return instance;
         }
 
         protected TypeSystem TypeSystem => updateContext.Assembly.MainModule.TypeSystem;
