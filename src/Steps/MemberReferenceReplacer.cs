@@ -404,7 +404,12 @@ namespace AssemblyUpdater.Steps
                 return originalMethod.IsEventAddMethod() ? eventDefinition.AddMethod : eventDefinition.RemoveMethod;
             }
 
-            var methodReplacement = new MethodReference(replacement.Target.MemberName, originalMethod.ReturnType, targetType);
+            // Method resolution compares HasThis, so the reference takes it from the target's
+            // definition.
+            var methodReplacement = new MethodReference(replacement.Target.MemberName, originalMethod.ReturnType, targetType)
+            {
+                HasThis = type.Methods.Any(m => m.Name == replacement.Target.MemberName && m.HasThis)
+            };
 
             // With configured generic arguments the method generic parameters must exist first,
             // because the return type and parameters may refer to them by position.
