@@ -61,7 +61,11 @@ namespace AssemblyUpdater.Application
 						logger.Log(LogLevel.Verbose, $"Checking assembly '{o.Assembly}' for updater configurations.");
 						returnValue = AssemblyPublishesUpdaterConfigs(logger, o.Assembly);
 					})
-					.WithParsed<DependencyGraph>(o => { })
+					.WithParsed<DependencyGraph>(o =>
+					{
+						logger.Log(LogLevel.Verbose, $"Reading dependency graph '{o.Input}'.");
+						returnValue = PrintDependencyGraph(logger, o);
+					})
 					.WithNotParsed(errs => returnValue = ReturnValues.InvalidCommandLine);
 				// A command-line parse error still exits 0 here only if the update verb parsed,
 				// which it can't have, so InvalidCommandLine survives.
@@ -149,6 +153,22 @@ namespace AssemblyUpdater.Application
 				}
 			}
 			logger.Log(LogLevel.Verbose, $"Assembly {assemblyPath} does not publish update configurations.");
+			return ReturnValues.Success;
+		}
+
+		/// <summary>
+		/// The graph file maps each assembly path to the paths of the assemblies it depends on.
+		/// </summary>
+		private static int PrintDependencyGraph(IAPIUpdaterListener logger, DependencyGraph options)
+		{
+			var graph = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(options.Input));
+			foreach (var entry in graph)
+			{
+				Console.WriteLine(entry.Key);
+				foreach (var dependency in entry.Value.Where(d => !options.ExcludeNonUpdateConfigs || AssemblyPublishesUpdaterConfigs(logger, d) == ReturnValues.ContainsUpdaterConfigurations))
+					Console.WriteLine("\t" + dependency);
+			}
+
 			return ReturnValues.Success;
 		}
 

@@ -52,7 +52,7 @@ namespace AssemblyUpdater.Tests
         /// Runs the program with the arguments a user types; returns its exit code and what it
         /// printed.
         /// </summary>
-        public static (int ExitCode, string Output) Run(params string[] args)
+        public static (int ExitCode, string Output, string Error) Run(params string[] args)
         {
             var output = new StringWriter();
             var error = new StringWriter();
@@ -61,7 +61,7 @@ namespace AssemblyUpdater.Tests
             Console.SetError(error);
             try
             {
-                return (Program.Main(args), output.ToString() + error);
+                return (Program.Main(args), output.ToString(), error.ToString());
             }
             finally
             {
