@@ -147,14 +147,13 @@ namespace AssemblyUpdater.Steps
             };
 
         /// <summary>
-        /// Returns null when both types are equal and an empty sequence when no instruction is
-        /// needed, so callers must handle null and empty differently. Throws
+        /// Returns an empty sequence when both types are equal or no instruction is needed. Throws
         /// InvalidOperationException for any pair the table lacks.
         /// </summary>
         public static IEnumerable<OpCode> MapConversion(Type from, Type to)
         {
             if (from == to)
-                return null;
+                return Conversion.NotRequired.OpCodes;
 
             // The lookup is directional: long from int is mapped, but int from long is not and
             // will throw.
