@@ -5,7 +5,6 @@ namespace Unity.Cecil.Visitor
     /// </summary>
     public enum Role
     {
-        None,
         Assembly,
         Module,
         Type,

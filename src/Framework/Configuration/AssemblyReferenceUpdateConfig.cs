@@ -6,7 +6,7 @@ namespace APIUpdater.Framework.Configuration
     /// <summary>
     /// A reference to an assembly whose name matches Source is replaced by Target.
     /// </summary>
-    public class AssemblyReferenceUpdateConfig : IUpdateStepConfig
+    public class AssemblyReferenceUpdateConfig
     {
         public AssemblyReferenceUpdateConfig(Regex source, AssemblyNameReference target)
         {
@@ -17,7 +17,5 @@ namespace APIUpdater.Framework.Configuration
         public Regex Source { get; }
 
         public AssemblyNameReference Target { get; }
-
-        public bool ForceUpdateRound { get; set; }
     }
 }

@@ -1,13 +1,10 @@
 namespace APIUpdater.Framework.Configuration
 {
     /// <summary>
-    /// An entry that a pipeline step acts on.
+    /// An entry that a pipeline step acts on, as handed to shared helpers such as the numeric
+    /// conversion updater.
     /// </summary>
     public interface IUpdateStepConfig
     {
-        /// <summary>
-        /// When set, applying the entry asks the pipeline for another round.
-        /// </summary>
-        bool ForceUpdateRound { get; }
     }
 }

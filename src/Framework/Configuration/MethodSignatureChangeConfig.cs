@@ -5,7 +5,7 @@ namespace APIUpdater.Framework.Configuration
     /// <summary>
     /// The parameters at the Removals indexes are dropped from each call to the source method.
     /// </summary>
-    public class MethodSignatureChangeConfig : IUpdateStepConfig
+    public class MethodSignatureChangeConfig
     {
         public MethodSignatureChangeConfig(MemberReferenceSpec source, IEnumerable<int> removals)
         {
@@ -16,7 +16,5 @@ namespace APIUpdater.Framework.Configuration
         public MemberReferenceSpec Source { get; }
 
         public IEnumerable<int> Removals { get; }
-
-        public bool ForceUpdateRound { get; set; }
     }
 }

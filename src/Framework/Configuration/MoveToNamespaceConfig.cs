@@ -6,7 +6,7 @@ namespace APIUpdater.Framework.Configuration
     /// <summary>
     /// The source type now lives in the target namespace, in the assembly NewAssemblyName.
     /// </summary>
-    public class MoveToNamespaceConfig : IUpdateStepConfig
+    public class MoveToNamespaceConfig
     {
         public MoveToNamespaceConfig(TypeReferenceSpec source, string target, string newAssemblyName)
         {
@@ -29,8 +29,6 @@ namespace APIUpdater.Framework.Configuration
 
         public bool IsInDifferentAssembly => NewAssemblyName != null && Source.HasDefiningAssembly
             && !string.Equals(AssemblyNameReference.Parse(NewAssemblyName).Name, Source.DefiningAssembly, StringComparison.OrdinalIgnoreCase);
-
-        public bool ForceUpdateRound { get; set; }
 
         public override string ToString()
         {
