@@ -346,8 +346,9 @@ namespace AssemblyUpdater.Steps
 		protected override void Visit(CustomAttribute customAttribute, Context context)
 		{
 			var owner = (ICustomAttributeProvider)context.Data;
-			// The attribute's own type is handled through the normal type-reference path.
-			Visit(customAttribute.Constructor.DeclaringType, context);
+			// The attribute's own type is handled through the normal type-reference path, as the
+			// declaring type of its constructor.
+			Visit(customAttribute.Constructor.DeclaringType, context.Nested(customAttribute.Constructor, Role.DeclaringType));
 			bool hasUpdate = false;
 
 			var newCustomAttr = new CustomAttribute(customAttribute.Constructor);

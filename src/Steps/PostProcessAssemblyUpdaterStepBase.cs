@@ -11,9 +11,9 @@ namespace AssemblyUpdater.Steps
 		IList<Action> postProcessors = new List<Action>();
 		public void PostProcess()
 		{
-			// Actions are not cleared after running, so calling this again replays them.
 			foreach (var action in PostProcessors)
 				action.Invoke();
+			postProcessors.Clear();
 		}
 
 		protected IList<Action> PostProcessors => postProcessors;

@@ -91,6 +91,8 @@ namespace AssemblyUpdater.Steps
                     ReportUpdateApplied(typeReferenceUpdateConfig.ForceUpdateRound);
                 }
             }
+
+            base.Visit(genericInstanceType, context);
         }
 
         protected override void Visit(MethodDefinition methodDefinition, Context context)
@@ -200,8 +202,8 @@ namespace AssemblyUpdater.Steps
 
         protected override void Visit(TypeReference typeReference, Context context)
         {
-            // This visit only rewrites sites whose role is an instruction operand or a modifier;
-            // other roles return without logging or reporting.
+            // This visit only rewrites sites whose role is an instruction operand, a modifier or a
+            // generic argument; other roles return without logging or reporting.
             var typeReferenceUpdateConfig = MatchingConfigurationFor(typeReference);
             if (typeReferenceUpdateConfig == null)
                 return; //early out
@@ -228,6 +230,10 @@ namespace AssemblyUpdater.Steps
                         else
                             throw new ArgumentException("Expected either RequiredModifierType or OptionalModifierType");
                     }
+                    break;
+                case Role.GenericArgument:
+                    var genericArguments = ((IGenericInstance)context.Data).GenericArguments;
+                    genericArguments[genericArguments.IndexOf(typeReference)] = newTypeName;
                     break;
                 default:
                     return;

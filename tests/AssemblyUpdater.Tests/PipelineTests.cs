@@ -101,6 +101,21 @@ public static class Game
         }
 
         [Fact]
+        public void ForcedUpdateRound_AppliesEachQueuedEditOnce()
+        {
+            var configuration = new ConfigurationProvider();
+            configuration.MemberReferencesToRemove.Add(new MemberReferenceRemovalConfig(MemberReferenceSpec.Parse("[Engine] Engine.Thing.Log(System.String)")));
+            configuration.MethodSignatureChanges.Add(new MethodSignatureChangeConfig(MemberReferenceSpec.Parse("[Engine] Engine.Thing.Sum(System.Int32, System.Int32, System.Int32)"), new[] { 2 }));
+            var int32 = ModuleDefinition.CreateModule("Types", ModuleKind.Dll).TypeSystem.Int32;
+            configuration.ImplicitlyConvertibleMemberTypesToChange.Add(new ImplicitlyConvertibleMemberTypeChangeConfig(MemberReferenceSpec.Parse("System.Single Engine.Thing.Value()"), int32) { ForceUpdateRound = true });
+
+            Assert.Equal(42, RunPipelineAndCall(configuration, "Removed"));
+            var engineFolder = Path.Combine(assemblies.Root, "new");
+            Assert.Equal(3, TestAssemblies.Call(assemblies.Output, engineFolder, "Game", "Shortened"));
+            Assert.Equal(14f, TestAssemblies.Call(assemblies.Output, engineFolder, "Game", "Converted"));
+        }
+
+        [Fact]
         public void AssemblyReferenceUpdater_ReplacesMatchingReference()
         {
             var configuration = new ConfigurationProvider();

@@ -17,6 +17,7 @@ namespace UnityEngine
 {
     public class Thing { public int value = 1; public int Size => value; public static int OldCompute(int x) => x; }
     public class Legacy { public string Name() => ""legacy""; }
+    public class OldThing { public int Value => 1; }
 }
 namespace OldPlace { public class Shifted { public string Where() => ""old""; } }";
 
@@ -37,6 +38,13 @@ namespace UnityEngine
     public static class Helpers { public static int Compute(int x) => x * 2; }
     [Obsolete(""(UnityUpgradable) -> UnityEngine.Modern"")] public class Legacy { public string Name() => ""legacy""; }
     public class Modern { public string Name() => ""modern""; }
+    [Obsolete(""(UnityUpgradable) -> [UnityEngine] UnityEngine.NewThing"")] public class OldThing { public int Value => -1; }
+    public class NewThing { public int Value => 2; }
+}
+namespace UnityEngine.Widgets
+{
+    [MovedFrom(true, ""Legacy"", ""UnityEngine.Legacy"", null)] public class Widget { }
+    [MovedFrom(true, ""Legacy"", ""UnityEngine.Legacy"", null)] public class MarkAttribute : Attribute { }
 }
 namespace NewPlace { [MovedFrom(true, ""OldPlace"", null, null)] public class Shifted { public string Where() => ""new""; } }
 namespace NewNs { [MovedFrom(true, ""OldNs"", ""OldModule"", null)] public class Mover { public string Go() => ""moved""; } }
@@ -47,6 +55,8 @@ namespace UnityEngine.Scripting.APIUpdating
         public MovedFromAttribute(bool autoUpdateAPI, string sourceNamespace, string sourceAssembly, string sourceClassName) { }
     }
 }";
+
+        private const string OldLegacy = @"namespace Legacy { public class Widget { } public class MarkAttribute : System.Attribute { } }";
 
         private const string User = @"
 public static class Game
@@ -84,6 +94,32 @@ public static class Game
             Assert.Equal("10,8,modern,new,moved", TestAssemblies.Call(assemblies.Output, Path.GetDirectoryName(engine), "Game", "Run"));
             using var written = AssemblyDefinition.ReadAssembly(assemblies.Output);
             Assert.DoesNotContain(written.MainModule.AssemblyReferences, reference => reference.Name == "OldModule");
+        }
+
+        [Theory]
+        [InlineData("public static string Run() { var names = new List<string>(); names.Add(new OldThing().Value.ToString()); return names[0]; }", "2")]
+        [InlineData("public static string Run() => new List<OldThing> { new OldThing() }.Sum(t => t.Value).ToString();", "2")]
+        [InlineData("public static string Run() { var nested = new List<List<OldThing>> { new List<OldThing> { new OldThing() } }; return nested[0][0].Value.ToString(); }", "2")]
+        [InlineData(@"
+    public static string Run() => new OldThing().Value + typeof(Marked).BaseType.Name + typeof(Marked).GetCustomAttributes(false).Single().GetType().FullName
+        + typeof(Marked).GetField(""Field"").GetCustomAttributes(false).Length + typeof(Marked).GetMethod(""M"").GetCustomAttributes(false).Length;
+}
+public class Plainer : Legacy.Widget { }
+[Legacy.Mark] public class Marked : Plainer { [Legacy.Mark] public int Field; [Legacy.Mark] public void M() { }", "2PlainerUnityEngine.Widgets.MarkAttribute11")]
+        public void Update_RewritesEverydayCodeThatRunsOnTheNewEngine(string members, string expected)
+        {
+            using var assemblies = new TestAssemblies();
+            var framework = Path.GetDirectoryName(typeof(object).Assembly.Location);
+            var user = assemblies.Compile("user", "User", "using System.Collections.Generic; using System.Linq; using UnityEngine; public static class Game {" + members + "}",
+                assemblies.Compile("old", "UnityEngine", OldEngine), assemblies.Compile("old", "UnityEngine.Legacy", OldLegacy),
+                Path.Combine(framework, "System.Collections.dll"), Path.Combine(framework, "System.Linq.dll"));
+            var engine = assemblies.Compile("new", "UnityEngine", NewEngine);
+            Directory.CreateDirectory(Path.GetDirectoryName(assemblies.Output));
+
+            var (exitCode, output, error) = TestAssemblies.Run(UpdateArguments(assemblies, user, engine));
+
+            Assert.True(ReturnValues.UpdatesApplied == exitCode, output + error);
+            Assert.Equal(expected, TestAssemblies.Call(assemblies.Output, Path.GetDirectoryName(engine), "Game", "Run"));
         }
 
         [Fact]

@@ -39,7 +39,7 @@ namespace APIUpdater.Framework.Util
             if (arity >= 0 && !(type is TypeSpecification))
                 name = name.Substring(0, arity);
 
-            var declaringType = type.DeclaringType == null || type is GenericParameter ? null : type.DeclaringType.AsReferenceSpec(options);
+            var declaringType = type.DeclaringType == null ? null : type.DeclaringType.AsReferenceSpec(options);
             return new TypeReferenceSpec(assembly, type.Namespace, name, declaringType, type.GenericParameters.Select(p => p.Name).ToList());
         }
 
