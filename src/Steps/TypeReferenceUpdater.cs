@@ -90,9 +90,11 @@ namespace AssemblyUpdater.Steps
                     updateContext.Listener.Log(LogLevel.NoisyInfo, $"Type reference '{originalArgumentTypeName}' replaced with '{genericInstanceType.GenericArguments[i].FullName}' as a generic parameter type in '{originalTypeName}'.");
                     ReportUpdateApplied(typeReferenceUpdateConfig.ForceUpdateRound);
                 }
+                else if (genericInstanceType.GenericArguments[i] is GenericInstanceType nestedGenericInstanceType)
+                {
+                    Visit(nestedGenericInstanceType, context);
+                }
             }
-
-            base.Visit(genericInstanceType, context);
         }
 
         protected override void Visit(MethodDefinition methodDefinition, Context context)
