@@ -34,8 +34,9 @@ namespace AssemblyUpdater.Application
 				LoggingService.DefaultListener = logger;
 
 				int returnValue = ReturnValues.Success;
-				// Set only by the update verb; when true, every parsed outcome exits 0 so shells
-				// that treat nonzero as failure don't stop on UpToDate or UpdatesApplied.
+				// Set only by the update verb; when true, every successful outcome exits 0 so shells
+				// that treat nonzero as failure don't stop on UpToDate or UpdatesApplied, and an
+				// error exits 1.
 				var posixExitCode = false;
 				new Parser(p => p.HelpWriter = Console.Out)
 					.ParseArguments<UpdateOptions, CheckUpdaterConfigOptions, DependencyGraph>(args)
@@ -69,7 +70,7 @@ namespace AssemblyUpdater.Application
 					.WithNotParsed(errs => returnValue = ReturnValues.InvalidCommandLine);
 				// A command-line parse error still exits 0 here only if the update verb parsed,
 				// which it can't have, so InvalidCommandLine survives.
-				return posixExitCode ? ReturnValues.Success : returnValue;
+				return posixExitCode ? (returnValue < ReturnValues.FirstErrorStatus ? ReturnValues.Success : 1) : returnValue;
 			}
 			catch (Exception e)
 			{

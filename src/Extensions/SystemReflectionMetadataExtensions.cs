@@ -39,9 +39,9 @@ namespace AssemblyUpdater.Extensions
 
         private static string MakeTypeName(MetadataReader reader, StringHandle namespaceHandle, StringHandle typeNameHandle)
         {
-            // Always joins with a dot, so a type in the global namespace comes out with a leading
-            // dot.
-            return reader.GetString(namespaceHandle) + "." + reader.GetString(typeNameHandle);
+            // A type in the global namespace has no namespace and no dot.
+            var @namespace = reader.GetString(namespaceHandle);
+            return (@namespace.Length > 0 ? @namespace + "." : string.Empty) + reader.GetString(typeNameHandle);
         }
     }
 }

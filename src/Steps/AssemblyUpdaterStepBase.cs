@@ -38,9 +38,9 @@ namespace AssemblyUpdater.Steps
         protected void ReportUpdateApplied(bool requiresAnotherPass = false)
         {
             updateContext.RequireUpdate = true;
-            // Overwritten rather than combined, so the last update applied decides whether another
-            // pass runs.
-            updateContext.RequiresAnotherPass = requiresAnotherPass;
+            // Combined, so a later update in the same round does not drop an earlier request for
+            // another pass.
+            updateContext.RequiresAnotherPass |= requiresAnotherPass;
         }
 
         /// <summary>

@@ -26,7 +26,9 @@ namespace AssemblyUpdater.Steps
             if (removerConfig == null)
                 return;
 
-            var inst = context.Data as Instruction;
+            // Only a call in code can be removed; a reference from an attribute is left as it is.
+            if (!(context.Data is Instruction inst))
+                return;
             var parentMethodDefinition = (MethodDefinition) context.Parent.Data;
             var parentMethodBody = parentMethodDefinition.Body;
             var ilProcessor = parentMethodBody.GetILProcessor();

@@ -47,13 +47,13 @@ namespace AssemblyUpdater.Steps
 
             var updatedName = methodReference.FixMethodName(memberReplacement.Target.MemberName);
             MethodReference replacement;
-            // Generic instances, and pure renames whose target return type matches or is a
-            // wildcard, keep their whole signature and only take the new name. No resolution or
-            // post-processing is needed for these.
-            if (methodReference.IsGenericInstance ||
-                (memberReplacement.IsSimpleNameReplacement() &&
-                 (methodReference.ReturnType.Name == memberReplacement.Target.ElementType.EntityName ||
-                  memberReplacement.Target.ElementType.IsWildcard())))
+            // Pure renames of generic instances, and pure renames whose target return type matches
+            // or is a wildcard, keep their whole signature and only take the new name. No
+            // resolution or post-processing is needed for these.
+            if (memberReplacement.IsSimpleNameReplacement() &&
+                (methodReference.IsGenericInstance ||
+                 methodReference.ReturnType.Name == memberReplacement.Target.ElementType.EntityName ||
+                 memberReplacement.Target.ElementType.IsWildcard()))
             {
                 replacement = methodReference.CloneWithName(updatedName);
                 inst.Operand = replacement;
@@ -98,6 +98,8 @@ namespace AssemblyUpdater.Steps
 
             var replacementName = update.Target.MemberName;
             var resolvedTargetType = ResolvedTargetType(update, fieldReference);
+            if (resolvedTargetType == null)
+                return;
             // The field type is passed through the configured type replacements, so a field whose
             // type was itself renamed points at the new type.
             var resolvedFieldType = fieldReference.Module.ImportReference(ResolvePossibleMappedType(fieldReference.FieldType));
@@ -218,7 +220,7 @@ namespace AssemblyUpdater.Steps
                 if (originalReference.HasThis && resolved.IsStatic)
                 {
                     PopTargetOfReferenceIfNecessary(originalReference, resolved, inst, methodBody);
-                    inst = ReplaceInstanceMemberWithStatic(inst, il, replacement);
+                    inst = ReplaceInstanceMemberWithStatic(inst, il, originalReference.IsGenericInstance ? MakeGenericInstanceMethod(originalReference, replacement) : replacement);
                 }
                 else
                 {
@@ -363,7 +365,7 @@ namespace AssemblyUpdater.Steps
 
             // If the member being replaced was a generic instance, then we want to maintain that generic instance
             // for the replaced reference.
-            if (originalMember.DeclaringType.IsGenericInstance)
+            if (resolvedResultType != null && originalMember.DeclaringType.IsGenericInstance)
             {
                 var policy = (GenericInstanceType) originalMember.DeclaringType;
                 return updateContext.Assembly.MainModule.ImportReference(resolvedResultType.MakeGenericInstanceType(policy.GenericArguments.ToArray()));
@@ -386,7 +388,7 @@ namespace AssemblyUpdater.Steps
 
         private MethodReference ResolveReplacement(MemberReferenceReplacementConfig replacement, TypeReference targetType, MethodReference originalMethod)
         {
-            var type = targetType.Resolve();
+            var type = targetType?.Resolve();
             if (type == null)
                 return null;
 

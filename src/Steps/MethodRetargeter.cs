@@ -11,8 +11,8 @@ using Log = APIUpdater.Framework.Log;
 namespace AssemblyUpdater.Steps
 {
     /// <summary>
-    /// Retargets configured method calls; instance calls whose replacement is static get their
-    /// stack operands reordered so the old target becomes an argument.
+    /// Retargets configured method calls; an instance call whose replacement is an instance method
+    /// gets its stack operands reordered so the old target becomes an argument.
     /// </summary>
     public class MethodRetargeter : MemberReferenceReplacer
     {
@@ -33,8 +33,8 @@ namespace AssemblyUpdater.Steps
                 MethodBody method = context.AsMethodBody();
                 MethodDefinition resolvedReplacement = replacement.Resolve();
 
-                // Only an instance call being moved to a static method needs the stack reshuffled;
-                // otherwise the operand swap happens elsewhere.
+                // Only an instance call being moved to another instance method is retargeted, e.g.
+                // go.SampleAnimation(clip, t) to clip.SampleAnimation(go, t).
                 if (!methodReference.HasThis || resolvedReplacement.IsStatic)
                 {
                     return;

@@ -89,7 +89,7 @@ namespace AssemblyUpdater.Steps
 			if (HandleReferenceInGenericParameterConstraint(typeReference, updatedTypeReference, context))
 				return;
 
-			if (HandleReferenceInTypeDefinition(updatedTypeReference, context))
+			if (HandleReferenceInTypeDefinition(typeReference, updatedTypeReference, context))
 				return;
 
 			// The return-type handler always returns false, so a method reference is still checked
@@ -207,15 +207,18 @@ namespace AssemblyUpdater.Steps
 			return true;
 		}
 
-		private bool HandleReferenceInTypeDefinition(TypeReference updatedTypeReference, Context context)
+		private bool HandleReferenceInTypeDefinition(TypeReference originalTypeReference, TypeReference updatedTypeReference, Context context)
 		{
 			TypeDefinition typeDefinition = context.Data as TypeDefinition;
 			if (typeDefinition == null)
 				return false;
 
-			updateContext.Listener.Log(Log.LogLevel.Diagnostics, "Type reference '{0}' replaced with '{1}' in '{2}' (base type).",
-				typeDefinition.BaseType.FullName, updatedTypeReference.FullName, typeDefinition.FullName);
-			typeDefinition.BaseType = updatedTypeReference;
+			updateContext.Listener.Log(Log.LogLevel.Diagnostics, "Type reference '{0}' replaced with '{1}' in '{2}' (base type or interface).",
+				originalTypeReference.FullName, updatedTypeReference.FullName, typeDefinition.FullName);
+			if (typeDefinition.BaseType?.MetadataToken == originalTypeReference.MetadataToken)
+				typeDefinition.BaseType = updatedTypeReference;
+			foreach (var implementation in typeDefinition.Interfaces.Where(i => i.InterfaceType.MetadataToken == originalTypeReference.MetadataToken))
+				implementation.InterfaceType = updatedTypeReference;
 			return true;
 		}
 

@@ -311,6 +311,7 @@ namespace AssemblyUpdater.Steps
 
             var referenceSpec = type.AsReferenceSpec();
             var groupingSpec = referenceSpec;
+            var rootSpec = referenceSpec;
             var root = type;
             while (type != null)
             {
@@ -320,10 +321,10 @@ namespace AssemblyUpdater.Steps
                 if (config != null)
                 {
                     // The nested chain is cut at the match so the outer part can be swapped for
-                    // the target's.
+                    // the target's; every level inside the match is kept.
                     groupingSpec.DeclaringType = null;
                     if (root != type)
-                        return new TypeReferenceUpdateConfig(Concat(config.Source, groupingSpec), Concat(config.Target, groupingSpec));
+                        return new TypeReferenceUpdateConfig(Concat(config.Source, rootSpec), Concat(config.Target, rootSpec));
 
                     return config;
                 }

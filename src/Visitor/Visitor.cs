@@ -40,7 +40,7 @@ namespace Unity.Cecil.Visitor
 
             foreach (var implementation in typeDefinition.Interfaces)
             {
-                VisitTypeReference(implementation.InterfaceType, context.Nested(implementation, Role.Interface));
+                VisitTypeReference(implementation.InterfaceType, context.Nested(typeDefinition, Role.Interface));
                 VisitAttributes(implementation, context);
             }
 

@@ -25,7 +25,10 @@ namespace Engine
         public static int Sum(int a, int b, int c) => -1;
         public float Value() => 1.5f;
         public int Twice(int x) => -1;
+        public static T Echo<T>(T value) => default;
+        public T Mirror<T>(T value) => default;
     }
+    public class MarkAttribute : System.Attribute { }
 }";
 
         private const string NewEngine = @"
@@ -38,22 +41,31 @@ namespace Engine
         public static int Sum(int a, int b) => a + b;
         public int Value() => 7;
         public int Twice(int x) => -1;
+        public static T Echo<T>(T value) => default;
+        public T Mirror<T>(T value) => default;
     }
-    public static class Helpers { public static int Twice(int x) => x * 2; }
+    public class MarkAttribute : System.Attribute { }
+    public static class Helpers
+    {
+        public static int Twice(int x) => x * 2;
+        public static T Echo<T>(T value) => value;
+        public static T Mirror<T>(T value) => value;
+    }
 }";
 
         private const string User = @"
 public static class Game
 {
-    public static int Removed() { new Engine.Thing().Log(""boom""); return 42; }
+    [Engine.Mark] public static int Removed() { new Engine.Thing().Log(""boom""); return 42; }
     public static int Shortened() => Engine.Thing.Sum(1, 2, 100);
     public static float Converted() => new Engine.Thing().Value() * 2;
     public static int Replaced() => new Engine.Thing().Twice(5);
+    public static int Echoed() => Engine.Thing.Echo(5) + new Engine.Thing().Mirror(6);
 }";
 
         private readonly TestAssemblies assemblies = new TestAssemblies();
 
-        private object RunPipelineAndCall(ConfigurationProvider configuration, string method, string oldEngineName = "Engine")
+        private object RunPipelineAndCall(ConfigurationProvider configuration, string method, string oldEngineName = "Engine", bool cancelled = false)
         {
             var user = assemblies.Compile("user", "User", User, assemblies.Compile("old", oldEngineName, OldEngine));
             var engineFolder = Path.GetDirectoryName(assemblies.Compile("new", "Engine", NewEngine));
@@ -64,6 +76,9 @@ public static class Game
             {
                 var context = AssemblyUpdaterContext.From(assembly, configuration);
                 new AssemblyUpdaterPipeline().Run(context);
+                Assert.Equal(cancelled, context.Cancel);
+                if (cancelled)
+                    return null;
                 Assert.True(context.RequireUpdate);
                 Directory.CreateDirectory(Path.GetDirectoryName(assemblies.Output));
                 assembly.Write(assemblies.Output);
@@ -77,6 +92,8 @@ public static class Game
         {
             var configuration = new ConfigurationProvider();
             configuration.MemberReferencesToRemove.Add(new MemberReferenceRemovalConfig(MemberReferenceSpec.Parse("[Engine] Engine.Thing.Log(System.String)")));
+            // An attribute's constructor is no call: it is left as it is.
+            configuration.MemberReferencesToRemove.Add(new MemberReferenceRemovalConfig(MemberReferenceSpec.Parse("[Engine] Engine.MarkAttribute..ctor()")));
 
             Assert.Equal(42, RunPipelineAndCall(configuration, "Removed"));
         }
@@ -116,6 +133,19 @@ public static class Game
         }
 
         [Fact]
+        public void ForcedUpdateRound_IsKeptWhenALaterUpdateInTheRoundAsksForNone()
+        {
+            var configuration = new ConfigurationProvider();
+            configuration.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig(
+                MemberReferenceSpec.Parse("[Engine] Engine.Thing.Twice(System.Int32)"), MemberReferenceSpec.Parse("Triple"), forceUpdateRound: true));
+            configuration.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig(
+                MemberReferenceSpec.Parse("[Engine] Engine.Thing.Triple(System.Int32)"), MemberReferenceSpec.Parse("[*] System.Int32 [Engine] Engine.Helpers.Twice(*)")));
+            configuration.MemberReferencesToRemove.Add(new MemberReferenceRemovalConfig(MemberReferenceSpec.Parse("[Engine] Engine.Thing.Log(System.String)")));
+
+            Assert.Equal(10, RunPipelineAndCall(configuration, "Replaced"));
+        }
+
+        [Fact]
         public void AssemblyReferenceUpdater_ReplacesMatchingReference()
         {
             var configuration = new ConfigurationProvider();
@@ -135,6 +165,28 @@ public static class Game
                 MemberReferenceSpec.Parse("[*] System.Int32 [Engine] Engine.Helpers.Twice(*)")));
 
             Assert.Equal(10, RunPipelineAndCall(configuration, "Replaced"));
+        }
+
+        [Fact]
+        public void MemberReferenceReplacer_MovesGenericMethodCallsToAnotherType()
+        {
+            var configuration = new ConfigurationProvider();
+            configuration.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig(
+                MemberReferenceSpec.Parse("[Engine] Engine.Thing.Echo<T>(*)"), MemberReferenceSpec.Parse("[Engine] Engine.Helpers.Echo<T>(*)")));
+            configuration.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig(
+                MemberReferenceSpec.Parse("[Engine] Engine.Thing.Mirror<T>(*)"), MemberReferenceSpec.Parse("[Engine] Engine.Helpers.Mirror<T>(*)")));
+
+            Assert.Equal(11, RunPipelineAndCall(configuration, "Echoed"));
+        }
+
+        [Fact]
+        public void MemberReferenceReplacer_CancelsWhenTheTargetTypeIsMissing()
+        {
+            var configuration = new ConfigurationProvider();
+            configuration.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig(
+                MemberReferenceSpec.Parse("[Engine] Engine.Thing.Twice(System.Int32)"), MemberReferenceSpec.Parse("[Engine] Engine.Missing.Twice(*)")));
+
+            RunPipelineAndCall(configuration, "Replaced", cancelled: true);
         }
 
         [Fact]

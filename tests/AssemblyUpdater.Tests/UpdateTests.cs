@@ -16,7 +16,7 @@ namespace AssemblyUpdater.Tests
 namespace UnityEngine
 {
     public class Thing { public int value = 1; public int Size => value; public static int OldCompute(int x) => x; }
-    public class Legacy { public string Name() => ""legacy""; }
+    public class Legacy { public string Name() => ""legacy""; public class Mid { public class Inner { public string Name() => ""legacy inner""; } } }
     public class OldThing { public int Value => 1; }
 }
 namespace OldPlace { public class Shifted { public string Where() => ""old""; } }";
@@ -37,7 +37,7 @@ namespace UnityEngine
     }
     public static class Helpers { public static int Compute(int x) => x * 2; }
     [Obsolete(""(UnityUpgradable) -> UnityEngine.Modern"")] public class Legacy { public string Name() => ""legacy""; }
-    public class Modern { public string Name() => ""modern""; }
+    public class Modern { public string Name() => ""modern""; public class Mid { public class Inner { public string Name() => ""modern inner""; } } }
     [Obsolete(""(UnityUpgradable) -> [UnityEngine] UnityEngine.NewThing"")] public class OldThing { public int Value => -1; }
     public class NewThing { public int Value => 2; }
 }
@@ -45,6 +45,7 @@ namespace UnityEngine.Widgets
 {
     [MovedFrom(true, ""Legacy"", ""UnityEngine.Legacy"", null)] public class Widget { }
     [MovedFrom(true, ""Legacy"", ""UnityEngine.Legacy"", null)] public class MarkAttribute : Attribute { }
+    [MovedFrom(true, ""Legacy"", ""UnityEngine.Legacy"", null)] public interface IShape { }
 }
 namespace NewPlace { [MovedFrom(true, ""OldPlace"", null, null)] public class Shifted { public string Where() => ""new""; } }
 namespace NewNs { [MovedFrom(true, ""OldNs"", ""OldModule"", null)] public class Mover { public string Go() => ""moved""; } }
@@ -56,7 +57,7 @@ namespace UnityEngine.Scripting.APIUpdating
     }
 }";
 
-        private const string OldLegacy = @"namespace Legacy { public class Widget { } public class MarkAttribute : System.Attribute { } }";
+        private const string OldLegacy = @"namespace Legacy { public class Widget { } public class MarkAttribute : System.Attribute { } public interface IShape { } }";
 
         private const string User = @"
 public static class Game
@@ -106,6 +107,12 @@ public static class Game
 }
 public class Plainer : Legacy.Widget { }
 [Legacy.Mark] public class Marked : Plainer { [Legacy.Mark] public int Field; [Legacy.Mark] public void M() { }", "2PlainerUnityEngine.Widgets.MarkAttribute11")]
+        [InlineData("public static string Run() => new UnityEngine.Legacy.Mid.Inner().Name();", "modern inner")]
+        [InlineData(@"
+    public static string Run() => new OldThing().Value + typeof(Shaped).BaseType.Name + typeof(Shaped).GetInterfaces().Single().FullName + typeof(IRound).GetInterfaces().Single().Name;
+}
+public class Shaped : Legacy.IShape { }
+public interface IRound : Legacy.IShape {", "2ObjectUnityEngine.Widgets.IShapeIShape")]
         public void Update_RewritesEverydayCodeThatRunsOnTheNewEngine(string members, string expected)
         {
             using var assemblies = new TestAssemblies();
