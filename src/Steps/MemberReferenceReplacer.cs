@@ -167,10 +167,9 @@ namespace AssemblyUpdater.Steps
                 false,
                 Array.Empty<TypeReferenceSpec>());
 
-            var updateForPropertyBeingReplaced = ConfiguredUpdates
+            return ConfiguredUpdates
                 .Where(c => !c.Source.IsMethod)
                 .SingleOrDefault(c => c.Source.Matches(propertyToFind));
-            return updateForPropertyBeingReplaced;
         }
 
         private MemberReferenceReplacementConfig MemberReferenceReplacementForEvent(MethodReference method, TypeDefinition resolvedType)
@@ -187,10 +186,9 @@ namespace AssemblyUpdater.Steps
                 false,
                 Array.Empty<TypeReferenceSpec>());
 
-            var updateForEventBeingReplaced = ConfiguredUpdates
+            return ConfiguredUpdates
                 .Where(c => !c.Source.IsMethod)
                 .SingleOrDefault(c => c.Source.Matches(eventSpec));
-            return updateForEventBeingReplaced;            
         }
 
         protected virtual void ApplyReplacement(MethodReference originalReference, MemberReferenceReplacementConfig configuredReplacement, Context context,
@@ -287,9 +285,9 @@ namespace AssemblyUpdater.Steps
             return genericReplacement;
         }
 
-        private TypeDefinition ResolveIgnoringAssemblyResolutionFailures(TypeReference tbr)
+        private TypeDefinition ResolveIgnoringAssemblyResolutionFailures(TypeReference typeReference)
         {
-            var scope = tbr.Scope as AssemblyNameReference;
+            var scope = typeReference.Scope as AssemblyNameReference;
             // Windows Runtime scopes are never resolved. They are treated as unresolvable, so
             // property and event detection is skipped for them.
             if (scope != null && scope.IsWindowsRuntime)
@@ -297,13 +295,13 @@ namespace AssemblyUpdater.Steps
 
             try
             {
-                return tbr.GetElementType().Resolve();
+                return typeReference.GetElementType().Resolve();
             }
             catch (AssemblyResolutionException)
             {
                 // Resolution failures are only logged. The caller then falls back to plain method
                 // matching.
-                updateContext.Listener.Log(LogLevel.Info, $"Failed to resolve assembly {scope.FullName} when resolving type {tbr.FullName}.");
+                updateContext.Listener.Log(LogLevel.Info, $"Failed to resolve assembly {scope.FullName} when resolving type {typeReference.FullName}.");
             }
 
             return null;
@@ -367,8 +365,8 @@ namespace AssemblyUpdater.Steps
             // for the replaced reference.
             if (resolvedResultType != null && originalMember.DeclaringType.IsGenericInstance)
             {
-                var policy = (GenericInstanceType) originalMember.DeclaringType;
-                return updateContext.Assembly.MainModule.ImportReference(resolvedResultType.MakeGenericInstanceType(policy.GenericArguments.ToArray()));
+                var genericDeclaringType = (GenericInstanceType) originalMember.DeclaringType;
+                return updateContext.Assembly.MainModule.ImportReference(resolvedResultType.MakeGenericInstanceType(genericDeclaringType.GenericArguments.ToArray()));
             }
 
             return resolvedResultType;
@@ -491,17 +489,17 @@ namespace AssemblyUpdater.Steps
             }
         }
 
-        private TypeReference ResolveCecilTypeReference(TypeReference tbm, MethodReference replacement)
+        private TypeReference ResolveCecilTypeReference(TypeReference typeReference, MethodReference replacement)
         {
             // Generic parameters are rebound by position on the new method or on the new declaring
             // type's element type, instead of being resolved as types.
-            if ((tbm.GetElementType() ?? tbm) is GenericParameter gp)
+            if ((typeReference.GetElementType() ?? typeReference) is GenericParameter gp)
             {
                 return gp.Type == GenericParameterType.Method
                     ? replacement.GenericParameters[gp.Position]
                     : replacement.DeclaringType.GetElementType().GenericParameters[gp.Position];
             }
-            return ResolvePossibleMappedType(ResolveTypeDefinition(tbm));
+            return ResolvePossibleMappedType(ResolveTypeDefinition(typeReference));
         }
 
         private static void AddGenericParametersTo(MethodReference reference, IEnumerable<string> genericParameters)
