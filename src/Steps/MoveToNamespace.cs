@@ -139,10 +139,9 @@ namespace AssemblyUpdater.Steps
 			MoveToNamespaceConfig config
 		)
 		{
-			var isInDifferentAssembly = config.IsInDifferentAssembly;
 			// Reuses an existing assembly reference with the same full name, so references are not
 			// duplicated.
-			var scope = isInDifferentAssembly ? AddReferenceIfRequired(AssemblyNameReference.Parse(config.NewAssemblyName)) : typeReference.Scope;
+			var scope = config.IsInDifferentAssembly ? AddReferenceIfRequired(AssemblyNameReference.Parse(config.NewAssemblyName)) : typeReference.Scope;
 			var updatedTypeReference = new TypeReference(
 				config.Target,
 				typeReference.Name,
@@ -154,8 +153,8 @@ namespace AssemblyUpdater.Steps
 			// same arity.
 			if (typeReference.IsGenericInstance)
 			{
-				var typeDef = typeReference.GetElementType();
-				foreach (var param in typeDef.GenericParameters)
+				var elementType = typeReference.GetElementType();
+				foreach (var param in elementType.GenericParameters)
 				{
 					updatedTypeReference.GenericParameters.Add(new GenericParameter(param.GetElementType()));
 				}
@@ -311,35 +310,35 @@ namespace AssemblyUpdater.Steps
 			return false;
 		}
 
-		private bool HandleReferenceInMethodReference(TypeReference originalReferenceType, TypeReference updatedTypeReference, Context context)
+		private bool HandleReferenceInMethodReference(TypeReference originalTypeReference, TypeReference updatedTypeReference, Context context)
 		{
 			MethodReference methodReference = context.Data as MethodReference;
 			if (methodReference == null)
 				return false;
 
-			if (methodReference.DeclaringType.MetadataToken == originalReferenceType.MetadataToken)
+			if (methodReference.DeclaringType.MetadataToken == originalTypeReference.MetadataToken)
 			{
 				updateContext.Listener.Log(
 					Log.LogLevel.Diagnostics, "Type reference '{0}' replaced with '{1}' as the declaring type of method '{2}'.",
-					originalReferenceType.FullName, updatedTypeReference.FullName, methodReference.FullName);
+					originalTypeReference.FullName, updatedTypeReference.FullName, methodReference.FullName);
 
 				methodReference.DeclaringType = updatedTypeReference;
 			}
 
-			HandleReferenceInGenericInstance(originalReferenceType, updatedTypeReference, methodReference);
+			HandleReferenceInGenericInstance(originalTypeReference, updatedTypeReference, methodReference);
 
 			return true;
 		}
 
-		private IMetadataScope AddReferenceIfRequired(AssemblyNameReference tbf)
+		private IMetadataScope AddReferenceIfRequired(AssemblyNameReference assemblyReference)
 		{
-			var existingReference = updateContext.Assembly.MainModule.AssemblyReferences.FirstOrDefault(ar => ar.FullName == tbf.FullName);
+			var existingReference = updateContext.Assembly.MainModule.AssemblyReferences.FirstOrDefault(ar => ar.FullName == assemblyReference.FullName);
 			if (existingReference != null)
 				return existingReference;
 
-			updateContext.Assembly.MainModule.AssemblyReferences.Add(tbf);
+			updateContext.Assembly.MainModule.AssemblyReferences.Add(assemblyReference);
 
-			return tbf;
+			return assemblyReference;
 		}
 
 		/// <summary>
@@ -416,20 +415,20 @@ namespace AssemblyUpdater.Steps
 		private CustomAttributeArgument? HandleCustomAttribute(CustomAttributeArgument argument, CustomAttribute customAttribute,
 			ICustomAttributeProvider appliedTo)
 		{
-			TypeReference attributeReference = argument.Value as TypeReference;
-			if (attributeReference == null)
+			TypeReference typeArgument = argument.Value as TypeReference;
+			if (typeArgument == null)
 				return null;
 
-			TypeReferenceSpec candidate = attributeReference.AsReferenceSpec();
+			TypeReferenceSpec candidate = typeArgument.AsReferenceSpec();
 			MoveToNamespaceConfig moveConfig = updateContext.Configuration.MoveToNamespace.FirstOrDefault(cfg => cfg.Source.Matches(candidate));
 			if (moveConfig == null)
 				return null;
 
-			TypeReference att = UpdatedTypeReferenceFor(attributeReference, moveConfig);
-			CustomAttributeArgument attributeArgument = new CustomAttributeArgument(argument.Type, att);
+			TypeReference updatedTypeArgument = UpdatedTypeReferenceFor(typeArgument, moveConfig);
+			CustomAttributeArgument attributeArgument = new CustomAttributeArgument(argument.Type, updatedTypeArgument);
 
 			updateContext.Listener.Log(Log.LogLevel.Diagnostics, "Type reference '{0}' replaced with '{1}' in custom attribute '{2}' applied to '{3}'.",
-				attributeReference.FullName, att.FullName, customAttribute.AttributeType.FullName, appliedTo);
+				typeArgument.FullName, updatedTypeArgument.FullName, customAttribute.AttributeType.FullName, appliedTo);
 
 			return attributeArgument;
 		}
