@@ -57,10 +57,10 @@ namespace AssemblyUpdater.Steps
 
         protected override void Visit(FieldDefinition fieldDefinition, Context context)
         {
-            var typeName = fieldDefinition.FieldType;
+            var fieldType = fieldDefinition.FieldType;
             // Matching uses the element type so arrays, pointers and by-ref field types still hit
             // the config, while the full type is passed on so its modifiers are kept.
-            var typeReferenceUpdateConfig = MatchingConfigurationFor(typeName.GetElementType());
+            var typeReferenceUpdateConfig = MatchingConfigurationFor(fieldType.GetElementType());
             if (typeReferenceUpdateConfig == null)
             {
                 // No base visit happens once the field type is replaced, so a replaced field's
@@ -70,7 +70,7 @@ namespace AssemblyUpdater.Steps
             }
 
             var originalTypeName = fieldDefinition.FieldType.FullName;
-            fieldDefinition.FieldType = ApplyTypeReferenceUpdating(typeReferenceUpdateConfig, typeName);
+            fieldDefinition.FieldType = ApplyTypeReferenceUpdating(typeReferenceUpdateConfig, fieldType);
             updateContext.Listener.Log(LogLevel.NoisyInfo, $"Type reference '{originalTypeName}' replaced with '{fieldDefinition.FieldType.FullName}' as the field type of '{fieldDefinition}'.");
             ReportUpdateApplied(typeReferenceUpdateConfig.ForceUpdateRound);
         }
@@ -162,12 +162,12 @@ namespace AssemblyUpdater.Steps
                 return;
             }
 
-            var typeName = parameterDefinition.ParameterType;
-            var newTypeName = ApplyTypeReferenceUpdating(typeReferenceChange, typeName);
+            var parameterType = parameterDefinition.ParameterType;
+            var newParameterType = ApplyTypeReferenceUpdating(typeReferenceChange, parameterType);
             // Logging reads the old type from the local variable, so it is valid before or after
             // the assignment.
-            updateContext.Listener.Log(LogLevel.NoisyInfo, $"Type reference '{typeName.FullName}' replaced with '{newTypeName.FullName}' in '{parameterDefinition.Name}' parameter type of {parameterDefinition.Method}.");
-            parameterDefinition.ParameterType = newTypeName;
+            updateContext.Listener.Log(LogLevel.NoisyInfo, $"Type reference '{parameterType.FullName}' replaced with '{newParameterType.FullName}' in '{parameterDefinition.Name}' parameter type of {parameterDefinition.Method}.");
+            parameterDefinition.ParameterType = newParameterType;
             ReportUpdateApplied(typeReferenceChange.ForceUpdateRound);
         }
 
@@ -180,10 +180,10 @@ namespace AssemblyUpdater.Steps
                 return;
             }
 
-            var newTypeName = ApplyTypeReferenceUpdating(typeReferenceUpdateConfig, variableDefinition.VariableType);
+            var newVariableType = ApplyTypeReferenceUpdating(typeReferenceUpdateConfig, variableDefinition.VariableType);
             updateContext.Listener.Log(LogLevel.NoisyInfo,
-                $"Type reference '{variableDefinition.VariableType.FullName}' replaced with '{newTypeName.FullName}' as type of local variable in '{context.ReferenceSiteDetails()}'.");
-            variableDefinition.VariableType = newTypeName;
+                $"Type reference '{variableDefinition.VariableType.FullName}' replaced with '{newVariableType.FullName}' as type of local variable in '{context.ReferenceSiteDetails()}'.");
+            variableDefinition.VariableType = newVariableType;
             ReportUpdateApplied(typeReferenceUpdateConfig.ForceUpdateRound);
         }
 
@@ -210,39 +210,38 @@ namespace AssemblyUpdater.Steps
             if (typeReferenceUpdateConfig == null)
                 return; //early out
 
-            var typeName = typeReference;
-            var newTypeName = ApplyTypeReferenceUpdating(typeReferenceUpdateConfig, typeName);
+            var newType = ApplyTypeReferenceUpdating(typeReferenceUpdateConfig, typeReference);
 
             switch (context.Role)
             {
                 case Role.Instruction:
-                    ((Instruction)context.Data).Operand = newTypeName;
+                    ((Instruction)context.Data).Operand = newType;
                     break;
                 case Role.ModifierType: // This covers both required and optional modifiers
                     var requiredModifierType = context.Data as RequiredModifierType;
                     if (requiredModifierType != null)
                     {
-                        requiredModifierType.ModifierType = newTypeName;
+                        requiredModifierType.ModifierType = newType;
                     }
                     else
                     {
                         var optionalModifierType = context.Data as OptionalModifierType;
                         if (optionalModifierType != null)
-                            optionalModifierType.ModifierType = newTypeName;
+                            optionalModifierType.ModifierType = newType;
                         else
                             throw new ArgumentException("Expected either RequiredModifierType or OptionalModifierType");
                     }
                     break;
                 case Role.GenericArgument:
                     var genericArguments = ((IGenericInstance)context.Data).GenericArguments;
-                    genericArguments[genericArguments.IndexOf(typeReference)] = newTypeName;
+                    genericArguments[genericArguments.IndexOf(typeReference)] = newType;
                     break;
                 default:
                     return;
             }
 
             updateContext.Listener.Log(LogLevel.NoisyInfo,
-                $"Type reference '{typeName.FullName}' replaced with '{newTypeName.FullName}' in '{context.ReferenceSiteDetails()}'.");
+                $"Type reference '{typeReference.FullName}' replaced with '{newType.FullName}' in '{context.ReferenceSiteDetails()}'.");
             ReportUpdateApplied(typeReferenceUpdateConfig.ForceUpdateRound);
         }
 
@@ -253,8 +252,7 @@ namespace AssemblyUpdater.Steps
         /// </summary>
         private TypeReference ApplyTypeReferenceUpdating(TypeReferenceUpdateConfig config, TypeReference typeRef)
         {
-            var effectiveTypeRefConfigTarget = config.Target;
-            var resolvingScope = ResolveResolvingScope(effectiveTypeRefConfigTarget, typeRef.Scope);
+            var resolvingScope = ResolveResolvingScope(config.Target, typeRef.Scope);
 
             var typeResolved = config.Target.AsTypeReference(typeRef.Module, resolvingScope).Resolve();
             if (typeResolved == null)
@@ -275,25 +273,25 @@ namespace AssemblyUpdater.Steps
         /// </summary>
         private void UpdateTypeReferencesInMethodReferences<T>(T methodReference, Context context) where T : MemberReference, IMethodSignature
         {
-            var typeName = methodReference.ReturnType;
+            var type = methodReference.ReturnType;
             // The return type is matched without unwrapping its element type, unlike the
             // definition visits.
-            var typeReferenceUpdateConfig = MatchingConfigurationFor(typeName);
+            var typeReferenceUpdateConfig = MatchingConfigurationFor(type);
             if (typeReferenceUpdateConfig != null)
             {
-                var newTypeName = ApplyTypeReferenceUpdating(typeReferenceUpdateConfig, typeName);
-                updateContext.Listener.Log(LogLevel.NoisyInfo, $"Type reference '{typeName.FullName}' replaced with '{newTypeName.FullName}' as return type of '{methodReference}' in '{context.ReferenceSiteDetails()}'.");
-                methodReference.ReturnType = newTypeName;
+                var newType = ApplyTypeReferenceUpdating(typeReferenceUpdateConfig, type);
+                updateContext.Listener.Log(LogLevel.NoisyInfo, $"Type reference '{type.FullName}' replaced with '{newType.FullName}' as return type of '{methodReference}' in '{context.ReferenceSiteDetails()}'.");
+                methodReference.ReturnType = newType;
                 ReportUpdateApplied(typeReferenceUpdateConfig.ForceUpdateRound);
             }
 
-            typeName = methodReference.DeclaringType;
-            typeReferenceUpdateConfig = MatchingConfigurationFor(typeName);
+            type = methodReference.DeclaringType;
+            typeReferenceUpdateConfig = MatchingConfigurationFor(type);
             if (typeReferenceUpdateConfig != null)
             {
-                var newTypeName = ApplyTypeReferenceUpdating(typeReferenceUpdateConfig, typeName);
-                updateContext.Listener.Log(LogLevel.NoisyInfo, $"Type reference '{typeName.FullName}' replaced with '{newTypeName.FullName}' as the declaring type of '{methodReference}' in '{context.ReferenceSiteDetails()}'.");
-                methodReference.DeclaringType = newTypeName;
+                var newType = ApplyTypeReferenceUpdating(typeReferenceUpdateConfig, type);
+                updateContext.Listener.Log(LogLevel.NoisyInfo, $"Type reference '{type.FullName}' replaced with '{newType.FullName}' as the declaring type of '{methodReference}' in '{context.ReferenceSiteDetails()}'.");
+                methodReference.DeclaringType = newType;
                 ReportUpdateApplied(typeReferenceUpdateConfig.ForceUpdateRound);
             }
         }
