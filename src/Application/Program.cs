@@ -84,29 +84,29 @@ namespace AssemblyUpdater.Application
 		/// forced; the output file is created after cancellation is checked, so a cancelled run
 		/// leaves no file.
 		/// </summary>
-		private static int UpdateAssembly(UpdateOptions config, AssemblyUpdaterContext context)
+		private static int UpdateAssembly(UpdateOptions options, AssemblyUpdaterContext context)
 		{
 			// The same config paths feed both the configuration and the version stamp, so the
 			// stamped hashes match what was applied.
-			var uniqueAPIUpdaterConfigFilePaths = context.Assembly.ReferencedAssembliesWithUpdatedAPIs(config.ConfigurationProviders);
-			context.Configuration = ConfigurationProviderFrom(uniqueAPIUpdaterConfigFilePaths, config, context.SearchPaths);
+			var uniqueAPIUpdaterConfigFilePaths = context.Assembly.ReferencedAssembliesWithUpdatedAPIs(options.ConfigurationProviders);
+			context.Configuration = ConfigurationProviderFrom(uniqueAPIUpdaterConfigFilePaths, options, context.SearchPaths);
 			var pipeline = new AssemblyUpdaterPipeline();
 			pipeline.Run(context);
 			if (context.Cancel)
 				return ReturnValues.OperationCancelled;
 
-			if (!context.RequireUpdate && !config.AlwaysWriteOutputFile)
+			if (!context.RequireUpdate && !options.AlwaysWriteOutputFile)
 				return ReturnValues.Success;
 
-			using (var outputStream = File.Open(config.OutputPath.Trim(), FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+			using (var outputStream = File.Open(options.OutputPath.Trim(), FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
 			{
 				// The stamp is added just before writing so AssemblyIsUpToDate can skip this
 				// assembly on the next run with the same API version and configs.
-				AddAPICompatibilityVersionAttribute(context, config.APIVersion,
+				AddAPICompatibilityVersionAttribute(context, options.APIVersion,
 					uniqueAPIUpdaterConfigFilePaths);
 				// Symbols are written only when the input has a debug file alongside it; asking
 				// Cecil for symbols without one would fail.
-				var writerParameters = new WriterParameters() { WriteSymbols = config.Assembly.HasRelatedDebugSymbolsFile() };
+				var writerParameters = new WriterParameters() { WriteSymbols = options.Assembly.HasRelatedDebugSymbolsFile() };
 				context.Assembly.Write(outputStream, writerParameters);
 			}
 
@@ -115,14 +115,14 @@ namespace AssemblyUpdater.Application
 
 		private static ConfigurationProvider ConfigurationProviderFrom(IEnumerable<string> configurationAssemblies, UpdateOptions assemblyOptions, string[] additionalSearchPaths)
 		{
-			var defaultPath = DefaultConfiguration.Provider;
+			var defaultConfiguration = DefaultConfiguration.Provider;
 			// With no referenced config assemblies, the default provider is returned as is,
 			// without setting Target.
 			if (!configurationAssemblies.Any())
-				return defaultPath;
+				return defaultConfiguration;
 
 			var aggregateConfiguration = configurationAssemblies.ComputeConfigurationProvider(
-				assemblyOptions.DisableCache == false ? Utils.GetCachePathRoot() : null, defaultPath, additionalSearchPaths: additionalSearchPaths);
+				assemblyOptions.DisableCache == false ? Utils.GetCachePathRoot() : null, defaultConfiguration, additionalSearchPaths: additionalSearchPaths);
 			aggregateConfiguration.Target = APIUpdaterType.ApiUpdaterApplication;
 			return aggregateConfiguration;
 		}

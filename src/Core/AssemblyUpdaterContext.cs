@@ -195,7 +195,7 @@ namespace AssemblyUpdater.Core
 
         public static AssemblyUpdaterContext From(string assemblyPath, ConfigurationProvider configuration, string[] assemblySearchPaths, IAPIUpdaterListener listener = null)
         {
-            var il = listener ?? new NullUpdaterListener();
+            var effectiveListener = listener ?? new NullUpdaterListener();
 
             if (configuration != null)
             {
@@ -204,7 +204,7 @@ namespace AssemblyUpdater.Core
                 configuration.Target = APIUpdaterType.CommandLine;
             }
 
-            return new AssemblyUpdaterContext(ReadAssembly(assemblyPath, il, FileAccess.ReadWrite, assemblySearchPaths), il)
+            return new AssemblyUpdaterContext(ReadAssembly(assemblyPath, effectiveListener, FileAccess.ReadWrite, assemblySearchPaths), effectiveListener)
             {
                 AssemblyPath = assemblyPath,
                 Configuration = configuration,
