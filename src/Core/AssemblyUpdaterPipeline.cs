@@ -67,7 +67,7 @@ namespace AssemblyUpdater.Core
             }
 
             // Update references at the very end, so that API updates
-            // applied to the assemlby itself are not masked by any
+            // applied to the assembly itself are not masked by any
             // updates applied to the assembly's dependencies.
             new AssemblyReferenceUpdater().Apply(context);
         }

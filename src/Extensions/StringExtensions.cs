@@ -82,12 +82,11 @@ namespace AssemblyUpdater.Extensions
         /// </summary>
         public static IList<string> ReferencedAssembliesWithUpdatedAPIs(this AssemblyDefinition assembly, IEnumerable<string> configurationProviders)
         {
-            var effectiveConfigProviders = configurationProviders;
             var references = assembly.Modules
                 .SelectMany(m => m.AssemblyReferences)
                 .Select(assemblyRef => assemblyRef.Name);
 
-            return effectiveConfigProviders
+            return configurationProviders
                 .Where(candidate => references.Contains(Path.GetFileNameWithoutExtension(candidate)))
                 .ToList();
         }

@@ -52,7 +52,7 @@ public class AssemblyReferenceUpdater : AssemblyUpdaterStepBase
 
         // Target is shared by all matches, so its version ends up as that of the last matched
         // reference visited.
-        config.Target!.Version = assemblyReference.Version;
+        config.Target.Version = assemblyReference.Version;
         updateContext.Listener.Log(LogLevel.Info, $"Assembly reference `{typeReference.Scope}` replaced with reference `{config.Target}` in `{updateContext.AssemblyPath}`");
         typeReference.Scope = config.Target;
     }

@@ -81,8 +81,7 @@ namespace AssemblyUpdater.Steps
 
 				// Fails loudly when the shortened signature does not exist in the target, rather
 				// than emitting a call to a missing method.
-				object resolved = newReference.Resolve();
-				if (resolved == null)
+				if (newReference.Resolve() == null)
 				{
 					throw new Exception($"Failed to resolve method after removing arguments. Original: {methodReference}, Updated: {newReference}");
 				}
